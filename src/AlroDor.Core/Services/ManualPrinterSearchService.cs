@@ -127,10 +127,9 @@ namespace AlroDor.Core.Services
                     var meta = await _wsdService.GetMetadataAsync(
                         printerInfo.IP,
                         false,
-                        manufacturer: printerInfo.Manufacturer,
-                        model: printerInfo.Model,
-                        cancellationToken: cancellationToken,
-                        requireEsclOnly: requireEsclAttempt);
+                        manufacturerHint: printerInfo.Manufacturer,
+                        modelHint: printerInfo.Model,
+                        cancellationToken: cancellationToken);
                     if (meta.IsAvailable)
                     {
                         printerInfo.ScannerHardwareId = meta.HardwareId;

@@ -79,7 +79,7 @@ namespace AlroDor.Core.Services
             INFCONTEXT ctx = new INFCONTEXT();
             if (SetupFindFirstLineW(_hInf, "Version", "DriverVer", ref ctx))
             {
-                string verStr = GetField(ref ctx, 1);
+                string verStr = GetField(ref ctx, SetupGetFieldCount(ref ctx));
                 // DriverVer is usually date,version
                 if (verStr.Contains(","))
                 {

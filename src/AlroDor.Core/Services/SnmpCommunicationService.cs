@@ -5,7 +5,6 @@ using System.Net;
 using System.Threading.Tasks;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
-using AlroDor.PrintScan.PrinterSpecs;
 using TimeoutException = Lextm.SharpSnmpLib.Messaging.TimeoutException;
 
 namespace AlroDor.Core.Services

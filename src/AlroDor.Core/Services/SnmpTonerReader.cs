@@ -64,8 +64,7 @@ namespace AlroDor.Core.Services
         {
             try
             {
-                await ReadIntValueAsync(ipAddress, "1.3.6.1.2.1.1.1.0", community, 1000);
-                return true;
+                return await ReadIntValueAsync(ipAddress, "1.3.6.1.2.1.1.7.0", community, 1000) != null;
             }
             catch
             {

@@ -1,4 +1,3 @@
-using AlroDor.Core.Data.DBModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

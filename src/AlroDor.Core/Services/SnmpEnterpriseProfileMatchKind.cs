@@ -1,0 +1,8 @@
+namespace AlroDor.Core.Services
+{
+    public enum SnmpEnterpriseProfileMatchKind
+    {
+        SysObjectIdExact,
+        EnterpriseNumber
+    }
+}

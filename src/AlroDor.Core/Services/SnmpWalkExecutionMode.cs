@@ -1,0 +1,10 @@
+namespace AlroDor.Core.Services
+{
+    public enum SnmpWalkExecutionMode
+    {
+        Default,
+        GetNext,
+        GetBulk,
+        NextThenBulk
+    }
+}

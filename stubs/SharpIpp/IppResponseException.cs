@@ -1,3 +1,4 @@
+// SharpIpp's own exception, kept unchanged in this stand-in for SharpIpp (not served by any registry).
 using SharpIpp.Protocol;
 using System;
 using System.Runtime.Serialization;

@@ -4,18 +4,18 @@ using AlroDor.Core.Models;
 namespace AlroDor.Core.Services.Calculators
 {
     /// <summary>
-    /// 토너 계산 방식별 잔량 백분율 (백분율 규칙은 TonerLevelCalculator)
+    /// 토너 계산 방식별 잔량 백분율 (최대 용량 대비 백분율 규칙은 TonerLevelCalculator)
     /// </summary>
     public static class TonerCalculator
     {
         private static readonly TonerLevelCalculator LevelCalculator = new TonerLevelCalculator();
 
         /// <summary>
-        /// 잔량 값을 그대로 백분율로 (0-100)
+        /// 잔량 값 그대로 (이미 백분율; -3 = 일부 남음, -2 = 알 수 없음 같은 상태 값은 호출자가 판정)
         /// </summary>
         public static int CalculatePercent(string value)
         {
-            return CalculatePercent(null, int.Parse(value.Trim(), CultureInfo.InvariantCulture), 0) ?? 0;
+            return int.Parse(value.Trim(), CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -23,14 +23,22 @@ namespace AlroDor.Core.Services.Calculators
         /// </summary>
         public static int? CalculatePercent(string? method, int level, int max)
         {
-            var info = (method ?? string.Empty).ToLowerInvariant() switch
+            return method?.ToLowerInvariant() switch
             {
-                "maxandremaining" or "maxandcurrent" => new TonerLevelInfo { LevelType = TonerLevelType.MaxAndCurrent, MaxLevel = max, CurrentLevel = level },
-                "maxandused" => new TonerLevelInfo { LevelType = TonerLevelType.MaxAndCurrent, MaxLevel = max, CurrentLevel = max - level },
-                _ => new TonerLevelInfo { LevelType = TonerLevelType.Percentage, PercentageLevel = level }
+                "maxandremaining" or "maxandcurrent" => FromMax(level, max),
+                "maxandused" => FromMax(max - level, max),
+                _ => level
             };
+        }
 
-            return LevelCalculator.CalculateTonerPercentage(info);
+        private static int? FromMax(int remaining, int max)
+        {
+            return LevelCalculator.CalculateTonerPercentage(new TonerLevelInfo
+            {
+                LevelType = TonerLevelType.MaxAndCurrent,
+                MaxLevel = max,
+                CurrentLevel = remaining
+            });
         }
     }
 }

@@ -59,7 +59,7 @@ wait_for_agent() {
     return 1
 }
 
-for conf in stubs/snmpd/hp-m428.conf stubs/snmpd/samsung-c3060.conf stubs/snmpd/canon-c3525.conf; do
+for conf in stubs/snmpd/hp-m428.conf stubs/snmpd/samsung-c3060.conf stubs/snmpd/canon-c3525.conf stubs/snmpd/hp-m507.conf; do
     start_snmpd "$conf"
 done
 bin=bin/Debug/net10.0

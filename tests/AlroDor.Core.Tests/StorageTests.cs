@@ -115,15 +115,20 @@ namespace AlroDor.Core.Tests
         [Fact]
         public async Task RegistryIdsMigrateToPrintersWithoutId()
         {
-            var legacyFile = Path.Combine(LegacyDir, "printer_registry.json");
             await _storage.SavePrintersAsync(new[] { P("10.0.0.5", "SN1"), P("10.0.0.6", "SN2", "kept") });
-            // only after the constructor (in the field), which moves a ~/.local/share/OJC folder to OJMANAGER
+            // an upgrade: the registry is in OJC before the constructor moves ~/.local/share/OJC to OJMANAGER
+            var movedDir = Path.Combine(Path.GetDirectoryName(LegacyDir)!, "OJMANAGER");
+            if (Directory.Exists(movedDir))
+            {
+                Directory.Delete(movedDir, true);
+            }
             Directory.CreateDirectory(LegacyDir);
-            File.WriteAllText(legacyFile, ("[{'InstanceId':'legacy1','SerialNumber':'SN1','LastIpAddress':'10.0.0.5','FirstSeenAt':'2023-05-06T07:08:09Z'},"
+            File.WriteAllText(Path.Combine(LegacyDir, "printer_registry.json"), ("[{'InstanceId':'legacy1','SerialNumber':'SN1','LastIpAddress':'10.0.0.5','FirstSeenAt':'2023-05-06T07:08:09Z'},"
                 + "{'InstanceId':'legacy2','SerialNumber':'SN2','LastIpAddress':'10.0.0.6'}]").Replace('\'', '"'));
-            await _storage.MigrateFromRegistryAsync();
-            Assert.Equal((false, true), (File.Exists(legacyFile), File.Exists(legacyFile + ".migrated")));
-            Directory.Delete(LegacyDir, true);
+            await new StorageService().MigrateFromRegistryAsync();
+            var movedFile = Path.Combine(movedDir, "printer_registry.json");
+            Assert.Equal((false, false, true), (Directory.Exists(LegacyDir), File.Exists(movedFile), File.Exists(movedFile + ".migrated")));
+            Directory.Delete(movedDir, true);
             var loaded = await new StorageService().LoadPrintersAsync();
             Assert.Equal(new[] { "legacy1", "kept" }, loaded.Select(p => p.InstanceId));
             Assert.Equal(Seen, loaded[0].FirstSeenAt);

@@ -339,12 +339,15 @@ namespace AlroDor.Core.Services
         {
             try
             {
-                if (!File.Exists(LegacyRegistryPath))
+                // the constructor moves a local OJC folder to OJMANAGER: then the registry is read where the move left it
+                var registryPath = File.Exists(LegacyRegistryPath) ? LegacyRegistryPath : Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OJMANAGER", "printer_registry.json");
+                if (!File.Exists(registryPath))
                 {
                     return;
                 }
 
-                var json = await Task.Run(() => File.ReadAllText(LegacyRegistryPath));
+                var json = await Task.Run(() => File.ReadAllText(registryPath));
                 var registryItems = JsonSerializer.Deserialize<List<LegacyRegistryItem>>(json, JsonOptions);
 
                 if (registryItems == null || registryItems.Count == 0)
@@ -376,12 +379,12 @@ namespace AlroDor.Core.Services
                     await SavePrintersAsync(currentPrinters);
                 }
 
-                var migratedPath = LegacyRegistryPath + ".migrated";
+                var migratedPath = registryPath + ".migrated";
                 if (File.Exists(migratedPath))
                 {
                     File.Delete(migratedPath);
                 }
-                File.Move(LegacyRegistryPath, migratedPath);
+                File.Move(registryPath, migratedPath);
             }
             catch (Exception) { }
         }

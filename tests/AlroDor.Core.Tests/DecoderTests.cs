@@ -19,7 +19,7 @@ namespace AlroDor.Core.Tests
         [InlineData("Canon", "\u0001\u0000", typeof(CanonDecoder), "256")]
         [InlineData("Samsung Electronics", "SL-C3060", typeof(SamsungDecoder), "SL-C3060")]
         [InlineData("Fuji Xerox", "\u0000\u0000\u0027\u0010", typeof(XeroxDecoder), "10000")]
-        [InlineData("KONICA MINOLTA", "\u0010\u0027\u0000\u0000", typeof(KonicaMinoltaDecoder), "10000")]
+        [InlineData("KONICA MINOLTA", "\u0000\u0000\u0027\u0010", typeof(KonicaMinoltaDecoder), "10000")]
         [InlineData("Kyocera", "ECOSYS\tM2540dn\r\n\0", typeof(StandardSnmpDecoder), "ECOSYS\tM2540dn")]
         public void Factory_PicksVendorDecoderAndDecodes(string maker, string data, Type decoderType, string expected)
         {
@@ -40,9 +40,11 @@ namespace AlroDor.Core.Tests
         }
 
         [Theory]
-        [InlineData("LaserJet 400\0\u0001", "HP LaserJet 400")]
-        [InlineData("Color\tLaserJet", "HP Color LaserJet")]
+        [InlineData("HP  LaserJet 400\0\u0001", "HP LaserJet 400")]
+        [InlineData("Color\tLaserJet", "Color LaserJet")] // no maker taken off, none put on
         [InlineData("\u0001\u0000", "256")]
+        [InlineData("2", "50")] // one byte is a number
+        [InlineData("\u0080A", "32833")] // a byte above 127 is no text
         [InlineData("\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001", "010101010101010101")]
         public void Hp_CleansTextElseNumberElseHex(string data, string expected)
         {
@@ -51,6 +53,9 @@ namespace AlroDor.Core.Tests
 
         [Theory]
         [InlineData("Canon", " iR-ADV C3525 ", "iR-ADV C3525")]
+        [InlineData("Canon", "Ready", "Ready")]
+        [InlineData("Xerox", "Idle", "Idle")]
+        [InlineData("Kyocera", "\u0000\u0000\u001E\u0041", "00001E41")]
         [InlineData("Xerox", "\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001", "010101010101010101")]
         [InlineData("Samsung", "\u0000\u0000\u009C\u0040", "40000")]
         [InlineData("Konica Minolta", "\u0001\u0000", "256")]

@@ -37,8 +37,8 @@ namespace AlroDor.Core.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
 
-            // Canon은 주로 정수형 데이터를 사용하므로 숫자인지 먼저 확인
-            if (data.Length <= 8)
+            // Canon은 주로 정수형 데이터를 사용하므로 숫자인지 먼저 확인 (인쇄 가능한 2바이트 이상 값은 문자열)
+            if (data.Length <= 8 && (data.Length == 1 || !data.All(b => b >= 32 && b <= 126)))
             {
                 try
                 {
@@ -66,7 +66,7 @@ namespace AlroDor.Core.Services.Decoders
                 string testString = System.Text.Encoding.ASCII.GetString(data);
 
                 // 인쇄 가능한 문자만 포함된 경우 문자열로 반환
-                if (testString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(testString))
+                if (data.All(b => b < 128) && testString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(testString))
                 {
                     string cleanString = testString.Trim();
 

@@ -36,6 +36,10 @@ namespace AlroDor.Core.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
 
+            // 1바이트 값은 인쇄 가능한 범위여도 문자가 아닌 정수
+            if (data.Length == 1)
+                return data[0].ToString();
+
             // 먼저 16진수 문자열인지 확인 (HP 특유의 2526667D 같은 형태)
             try
             {
@@ -56,7 +60,7 @@ namespace AlroDor.Core.Services.Decoders
                 string testString = System.Text.Encoding.ASCII.GetString(data);
 
                 // 인쇄 가능한 문자만 포함된 경우 문자열로 반환
-                if (testString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(testString))
+                if (data.All(b => b < 128) && testString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(testString))
                 {
                     string cleanString = testString.Trim();
 
@@ -153,6 +157,10 @@ namespace AlroDor.Core.Services.Decoders
                 return modelName;
 
             // 제조사명 제거 (대소문자 구분 없음)
+            bool hadManufacturer = System.Text.RegularExpressions.Regex.IsMatch(
+                modelName,
+                @"^(Hewlett-Packard|Hewlett Packard|HP)",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             modelName = System.Text.RegularExpressions.Regex.Replace(
                 modelName,
                 @"^(Hewlett-Packard|Hewlett Packard|HP)\s*",
@@ -165,8 +173,8 @@ namespace AlroDor.Core.Services.Decoders
             // 앞뒤 공백 제거
             modelName = modelName.Trim();
 
-            // HP 모델명이 아닐 경우 제조사 정보 추가
-            if (!modelName.StartsWith("HP", StringComparison.OrdinalIgnoreCase))
+            // 제조사명을 뗀 모델명이 HP로 시작하지 않으면 제조사 정보를 다시 추가
+            if (hadManufacturer && !modelName.StartsWith("HP", StringComparison.OrdinalIgnoreCase))
             {
                 modelName = "HP " + modelName;
             }

@@ -34,7 +34,7 @@ namespace AlroDor.Core.Services.Decoders
         {
             if (data.Length == 4)
             {
-                int num = BitConverter.ToInt32(data, 0);
+                int num = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data);
                 if (num >= 0)
                     return num.ToString();
             }

@@ -87,7 +87,7 @@ namespace AlroDor.Core.Services.Decoders
             try
             {
                 string asciiString = System.Text.Encoding.ASCII.GetString(data);
-                if (asciiString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(asciiString))
+                if (data.All(b => b < 128) && asciiString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(asciiString))
                 {
                     return asciiString.Trim();
                 }

@@ -28,8 +28,8 @@ namespace AlroDor.Core.Services.Decoders
                 bool isBinary = false;
                 foreach (byte b in data)
                 {
-                    // 제어문자(0~19) 대역 중 줄바꿈(13,10), 탭(9), null(0) 이 아닌 다른 제어문자가 섞여 있으면 바이너리로 간주
-                    if (b < 20 && b != 0x00 && b != 0x0D && b != 0x0A && b != 0x09)
+                    // 제어문자(0~31) 대역 중 줄바꿈(13,10), 탭(9), null(0) 이 아닌 다른 제어문자가 섞여 있으면 바이너리로 간주
+                    if (b < 32 && b != 0x00 && b != 0x0D && b != 0x0A && b != 0x09)
                     {
                         isBinary = true;
                         break;

@@ -38,8 +38,8 @@ namespace AlroDor.Core.Services.Decoders
                 return string.Empty;
 
             // Fuji Xerox는 주로 문자열 데이터를 사용하지만 숫자 데이터도 포함
-            // 숫자인지 먼저 확인
-            if (data.Length <= 8) // 64비트 정수 크기
+            // 숫자인지 먼저 확인 (인쇄 가능한 2바이트 이상 값은 문자열)
+            if (data.Length <= 8 && (data.Length == 1 || !data.All(b => b >= 32 && b <= 126))) // 64비트 정수 크기
             {
                 try
                 {
@@ -67,7 +67,7 @@ namespace AlroDor.Core.Services.Decoders
                 string asciiString = System.Text.Encoding.ASCII.GetString(data);
 
                 // 인쇄 가능한 문자만 포함된 경우 문자열로 반환
-                if (asciiString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(asciiString))
+                if (data.All(b => b < 128) && asciiString.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(asciiString))
                 {
                     string cleanString = asciiString.Trim();
 

@@ -63,6 +63,7 @@ namespace AlroDor.Core.Tests
         [InlineData("Custom", "TonerLevelUsed=30", null)]
         [InlineData("100 - OID_TonerLevelUsed", "TonerLevelUsed=30", 70)]
         [InlineData("100 - OID_TonerLevelUsed", "TonerLevelUsed=150", null)]
+        [InlineData("100 - OID_TonerLevelMax", "TonerLevelUsed=30", null)] // a formula that fails is unknown, not 0
         public void Strategy_CalculatesToner(string strategy, string raw, int? expected)
         {
             Assert.Equal(expected, Strategy(strategy).CalculateToner(Raw(raw)));

@@ -210,13 +210,18 @@ namespace AlroDor.Core.Tests
         [InlineData(Samsung, OneItem, "v2c", "카운터 수집 실패: Black: 비정상 응답: NoSuchObject", 1)]
         [InlineData(Samsung, OneItem, "v1", "카운터 수집 실패: Black: SNMP 에러 (2)", 1)]
         [InlineData(Silent, OneItem, "v2c", "카운터 수집 실패: Black: ", 1)]
-        public async Task CollectCountersAsync_Failure_SaysWhy(string ip, string? formula, string? version, string message, int verified)
+        [InlineData(Samsung, OneItem, "v2c", "카운터 수집 실패: Black: 비정상 응답: NoSuchObject", 1, true)] // a toner level read is no success
+        public async Task CollectCountersAsync_Failure_SaysWhy(string ip, string? formula, string? version, string message, int verified, bool withToner = false)
         {
             // on the Samsung agent the mapped OID is one it lacks
             var printer = new Printer { IpAddress = ip, CounterFormula = formula };
             if (version != null)
             {
                 printer.OidMappings.Add(Map("Black", ip == Silent ? SysDescr : Missing, 1, version));
+            }
+            if (withToner)
+            {
+                printer.OidMappings.Add(Map("BlackToner", string.Format(Percent, 1)));
             }
 
             var data = await new CounterCollectionService().CollectCountersAsync(printer);

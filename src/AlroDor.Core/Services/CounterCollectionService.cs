@@ -67,7 +67,8 @@ namespace AlroDor.Core.Services
                 CollectToner(printer, endpoint, community, counterData);
 
                 counterData.IsReachable = true;
-                counterData.IsSuccess = counterData.TotalPrintCount > 0 || counterData.BlackTonerLevel != null;
+                counterData.IsSuccess = string.IsNullOrEmpty(counterData.ErrorMessage)
+                    && (counterData.TotalPrintCount > 0 || counterData.BlackTonerLevel != null);
             }
             catch (Exception ex)
             {
@@ -220,7 +221,7 @@ namespace AlroDor.Core.Services
             if (printer.TonerCalculation != null)
             {
                 CollectTonerWithCalculation(printer, endpoint, community, counterData);
-                if (counterData.CyanTonerLevel != null && counterData.MagentaTonerLevel != null && counterData.YellowTonerLevel != null)
+                if (counterData.BlackTonerLevel != null && counterData.CyanTonerLevel != null && counterData.MagentaTonerLevel != null && counterData.YellowTonerLevel != null)
                     return;
             }
 
@@ -313,7 +314,7 @@ namespace AlroDor.Core.Services
         private static (string levelFunctionName, string? maxFunctionName) ResolveTonerFunctionNames(
             string? method, string colorName)
         {
-            switch (method!.ToLowerInvariant())
+            switch (method?.ToLowerInvariant())
             {
                 case "maxandremaining":
                 case "maxandcurrent":

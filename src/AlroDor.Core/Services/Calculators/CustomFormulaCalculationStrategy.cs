@@ -38,7 +38,7 @@ namespace AlroDor.Core.Services.Calculators
                 return black + color;
             }
 
-            return EvaluateFormula(_counterFormula, rawData);
+            return EvaluateFormula(_counterFormula, rawData) ?? 0;
         }
 
         /// <summary>
@@ -60,9 +60,9 @@ namespace AlroDor.Core.Services.Calculators
 
         /// <summary>
         /// 수식을 평가하는 메서드
-        /// OID 값으로 변수를 치환 후 계산
+        /// OID 값으로 변수를 치환 후 계산 (실패하면 null)
         /// </summary>
-        private int EvaluateFormula(string formula, Dictionary<string, int?> rawData)
+        private int? EvaluateFormula(string formula, Dictionary<string, int?> rawData)
         {
             try
             {
@@ -91,7 +91,7 @@ namespace AlroDor.Core.Services.Calculators
             }
             catch
             {
-                return 0;
+                return null;
             }
         }
     }

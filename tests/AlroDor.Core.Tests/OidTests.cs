@@ -47,16 +47,17 @@ namespace AlroDor.Core.Tests
         }
 
         [Theory]
-        [InlineData(" HP ", new[] { 11, 14823, 16383, 16401 }, "1.3.6.1.4.1.11.2.3.9.1.1.7.0")]
-        [InlineData("Canon", new[] { 1065, 1552, 1602, 5502 }, "1.3.6.1.4.1.1602.1.1.1.1.0")]
-        [InlineData("epson", new[] { 345, 1248 }, "1.3.6.1.4.1.1248.1.2.2.1.1.1.2.1")]
-        [InlineData("Samsung", new int[0], null)]
-        public void FallbackTargets_OnlyNumbersWithValidationOid(string maker, int[] numbers, string? validationOid)
+        [InlineData(" HP ", new[] { 11, 14823, 16383, 16401 }, "1.3.6.1.4.1.11.2.3.9.1.1.7.0", "1.3.6.1.4.1.11")]
+        [InlineData("Canon", new[] { 1065, 1552, 1602, 5502 }, "1.3.6.1.4.1.1602.1.1.1.1.0", "1.3.6.1.4.1.1602")]
+        [InlineData("epson", new[] { 345, 1248 }, "1.3.6.1.4.1.1248.1.2.2.1.1.1.2.1", "1.3.6.1.4.1.1248")]
+        [InlineData("Samsung", new int[0], null, null)]
+        public void FallbackTargets_OnlyNumbersWithValidationOid(string maker, int[] numbers, string? validationOid, string? root)
         {
             var targets = new SnmpEnterpriseProfileSelector().GetManufacturerFallbackTargets(maker);
 
             Assert.Equal(numbers, targets.Select(t => t.EnterpriseNumber));
-            Assert.All(targets, t => Assert.Equal((validationOid, "1.3.6.1.4.1." + t.EnterpriseNumber, maker.Trim()), (t.ValidationOid, t.EnterpriseRootOid, t.Manufacturer)));
+            // the walk root is the tree that holds the validation OID, as in the registry's profiles
+            Assert.All(targets, t => Assert.Equal((validationOid, root, maker.Trim()), (t.ValidationOid, t.EnterpriseRootOid, t.Manufacturer)));
         }
 
         // rows "line|oid|value|description;..."
@@ -82,6 +83,7 @@ namespace AlroDor.Core.Tests
         [InlineData("10|1.6.1|Black Cartridge|;11|1.9.1|80|", "", "", "Black:80", 40)]
         [InlineData("10|1.6.1|Black Toner|;11|1.6.2|Cyan Toner|;12|1.9.1|80|;13|1.9.2|60|", "", "", "", 0)]
         [InlineData("10|1.6.1|Black|;11|1.6.2|Cyan|;12|1.6.3|Magenta|;13|1.6.4|Yellow|;14|1.9.1|80|;15|1.9.2|60|;16|1.9.3|40|", "", "", "", 0)]
+        [InlineData("2|1.9.1|40000|Black count;20|6.1|Black Toner|;21|9.1|80|", "", "", "Black:80", 40)] // a black counter is no toner
         public void MatchOids_Rules(string walk, string total, string colour, string toners, double score)
         {
             var result = new SmartOidMatchingService().MatchOids(Walk(walk));

@@ -24,7 +24,7 @@ namespace AlroDor.Core.Services
             var manufacturer = ResolveManufacturer(input, parsed);
             var model = FirstNonEmpty(
                 input.InitialParsedModel,
-                _parsingService.NormalizeModelName(input.ModelName ?? input.PrtGeneralName, manufacturer),
+                _parsingService.NormalizeModelName(FirstNonEmpty(input.ModelName, input.PrtGeneralName), manufacturer),
                 parsed.Model);
 
             return new PrinterIdentityResult
@@ -52,7 +52,7 @@ namespace AlroDor.Core.Services
 
         private PrinterModelParsingService.ParseResult ParseSources(PrinterIdentityInput input)
         {
-            return _parsingService.ParseMultipleSources(input.SysDescr, input.HrDeviceDescr, input.ModelName ?? input.PrtGeneralName);
+            return _parsingService.ParseMultipleSources(input.SysDescr, input.HrDeviceDescr, FirstNonEmpty(input.ModelName, input.PrtGeneralName));
         }
 
         private static string? FirstNonEmpty(params string?[] values)

@@ -289,7 +289,7 @@ public static class PrinterOidConstants
     /// <returns>Enterprise Number 목록 (없으면 빈 리스트)</returns>
     public static List<int> GetEnterpriseNumbers(string manufacturer)
     {
-        if (!ManufacturerEnterpriseNumbers.TryGetValue(manufacturer, out var enterpriseNumbers))
+        if (!ManufacturerEnterpriseNumbers.TryGetValue(manufacturer.Trim(), out var enterpriseNumbers))
         {
             return new List<int>();
         }

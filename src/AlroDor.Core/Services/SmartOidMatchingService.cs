@@ -217,8 +217,11 @@ namespace AlroDor.Core.Services
             foreach (var color in TonerColorKeywords)
             {
                 var item = items.FirstOrDefault(item =>
-                    (item.Description ?? "").Contains(color, StringComparison.OrdinalIgnoreCase) ||
-                    (item.Value ?? "").Contains(color, StringComparison.OrdinalIgnoreCase));
+                    ((item.Description ?? "").Contains(color, StringComparison.OrdinalIgnoreCase) ||
+                     (item.Value ?? "").Contains(color, StringComparison.OrdinalIgnoreCase)) &&
+                    TonerKeywords.Any(kw =>
+                        (item.Description ?? "").Contains(kw, StringComparison.OrdinalIgnoreCase) ||
+                        (item.Value ?? "").Contains(kw, StringComparison.OrdinalIgnoreCase)));
 
                 if (item != null)
                 {

@@ -71,7 +71,7 @@ namespace AlroDor.Core.Services
                 results.Add(new SnmpEnterpriseFallbackTarget(
                     enterpriseNumber,
                     validationOid,
-                    string.Format("1.3.6.1.4.1.{0}", enterpriseNumber),
+                    string.Join(".", validationOid.Split('.').Take(7)),
                     normalizedManufacturer));
             }
 

@@ -59,11 +59,14 @@ namespace AlroDor.Core.Tests
         [InlineData(Samsung, V2, "nope,public", false, "Samsung", "SL-C3060FR", "ZDD3B07K300012F")]
         [InlineData(Canon, V2, "public", true, "Canon", "iR-ADV C3525", "2YK01234")]
         [InlineData(SnmpOnly, V1, "public", false, "HP", "LaserJet Enterprise M507", "JPBCS12345")]
+        [InlineData(Samsung, V2, "v2only", false, "Samsung", "SL-C3060FR", "ZDD3B07K300012F")] // v2c asked first, not after a v1 timeout on each OID
         public void GetPrinterInfo_ReadsIdentity(string ip, VersionCode version, string communities, bool walk, string maker, string model, string serial)
         {
+            var watch = Stopwatch.StartNew();
             var info = new SnmpPrinterScanner().GetPrinterInfo(IPAddress.Parse(ip), version, communities.Split(','), walk, 300);
 
             Assert.Equal((ip, maker, model, serial, true), (info.IP, info.Manufacturer, info.Model, info.SerialNumber, info.IsSuccess));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
         }
 
         [Theory]

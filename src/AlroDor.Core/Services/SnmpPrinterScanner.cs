@@ -369,7 +369,7 @@ namespace AlroDor.Core.Services
                         continue;
                     }
 
-                    EnsureReliableSerialForProbeData(ip, communityValue, timeoutMs, snmpData);
+                    EnsureReliableSerialForProbeData(ip, communityValue, snmpVersion, timeoutMs, snmpData);
                     var printerInfo = BuildPrinterInfo(ip, snmpData);
                     if (printerInfo != null)
                     {
@@ -396,7 +396,7 @@ namespace AlroDor.Core.Services
 
         private SnmpProbeData ProbePrinterSnmpData(IPEndPoint endpoint, OctetString community, VersionCode snmpVersion, int timeoutMs)
         {
-            string sysDescr = _snmpService.GetSnmpValue(endpoint, community, "1.3.6.1.2.1.1.1.0", timeoutMs);
+            string sysDescr = GetSnmpValue(snmpVersion, endpoint, community, "1.3.6.1.2.1.1.1.0", timeoutMs);
             var snmpData = new SnmpProbeData
             {
                 SysDescr = sysDescr
@@ -410,6 +410,7 @@ namespace AlroDor.Core.Services
             var modelValues = GetSnmpValuesIndividually(
                 endpoint,
                 community,
+                snmpVersion,
                 PrinterOidConstants.Standard.ModelNameGetCandidates.Concat(new[] { "1.3.6.1.2.1.25.3.2.1.3.1" }),
                 timeoutMs);
 
@@ -541,7 +542,7 @@ namespace AlroDor.Core.Services
             {
                 return null;
             }
-            EnsureReliableSerialForProbeData(ip, community, Math.Max(1, walkTimeoutMs), walkData);
+            EnsureReliableSerialForProbeData(ip, community, snmpVersion, Math.Max(1, walkTimeoutMs), walkData);
             return BuildPrinterInfo(ip, walkData);
         }
 
@@ -694,7 +695,7 @@ namespace AlroDor.Core.Services
             };
         }
 
-        private void EnsureReliableSerialForProbeData(IPAddress ip, string community, int timeoutMs, SnmpProbeData snmpData)
+        private void EnsureReliableSerialForProbeData(IPAddress ip, string community, VersionCode snmpVersion, int timeoutMs, SnmpProbeData snmpData)
         {
             snmpData.Serial = PrinterSerialNumberHelper.NormalizeReliableSerialNumber(snmpData.Serial);
             if (!string.IsNullOrWhiteSpace(snmpData.Serial) || string.IsNullOrWhiteSpace(community))
@@ -714,7 +715,7 @@ namespace AlroDor.Core.Services
             var communityOctet = new OctetString(community);
             foreach (var oid in fallbackCandidates)
             {
-                var rawSerial = _snmpService.GetSnmpValue(endpoint, communityOctet, oid, timeoutMs);
+                var rawSerial = GetSnmpValue(snmpVersion, endpoint, communityOctet, oid, timeoutMs);
                 var reliableSerial = PrinterSerialNumberHelper.NormalizeReliableSerialNumber(rawSerial);
                 if (!string.IsNullOrWhiteSpace(reliableSerial))
                 {
@@ -745,7 +746,7 @@ namespace AlroDor.Core.Services
             };
         }
 
-        private Dictionary<string, string> GetSnmpValuesIndividually(IPEndPoint endpoint, OctetString community, IEnumerable<string> oids, int timeoutMs)
+        private Dictionary<string, string> GetSnmpValuesIndividually(IPEndPoint endpoint, OctetString community, VersionCode snmpVersion, IEnumerable<string> oids, int timeoutMs)
         {
             List<string> requestedOids = oids
                 ?.Where(oid => !string.IsNullOrWhiteSpace(oid))
@@ -755,10 +756,19 @@ namespace AlroDor.Core.Services
             var result = requestedOids.ToDictionary(oid => oid, _ => (string)null, StringComparer.Ordinal);
             foreach (var oid in requestedOids)
             {
-                result[oid] = _snmpService.GetSnmpValue(endpoint, community, oid, timeoutMs);
+                result[oid] = GetSnmpValue(snmpVersion, endpoint, community, oid, timeoutMs);
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// 요청한 SNMP 버전으로 먼저 조회하고, 응답이 없으면 다른 버전으로 조회 (walk fallback과 같은 순서)
+        /// </summary>
+        private string GetSnmpValue(VersionCode preferredVersion, IPEndPoint endpoint, OctetString community, string oid, int timeoutMs)
+        {
+            return _snmpService.GetSnmpValue(preferredVersion, endpoint, community, oid, timeoutMs)
+                ?? _snmpService.GetSnmpValue(preferredVersion == VersionCode.V1 ? VersionCode.V2 : VersionCode.V1, endpoint, community, oid, timeoutMs);
         }
 
         private void ApplyInitialNormalizedIdentity(SnmpProbeData snmpData)

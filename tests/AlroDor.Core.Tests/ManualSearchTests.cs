@@ -51,12 +51,13 @@ namespace AlroDor.Core.Tests
         [Theory]
         [InlineData(StandIns.SamsungPrinter, true, "http://127.0.0.22:8080/eSCL", null, "ZDD3B07K300012F", "Samsung SL-C3060FR", "eSCL")]
         [InlineData(StandIns.HpPrinter, false, null, "564e4333-4b38-3032-3142-b05cda4280fd", null, null, "WSD")]
+        [InlineData(StandIns.SamsungPrinter, false, null, "16a65700-007c-1000-bb49-30cda7a1b2c3", null, null, "WSD", true)]
         public async Task ScannerMetadataComesFromEsclOrElseTheWsDiscoveryUuid(
-            string ip, bool escl, string? esclBaseUri, string? uuid, string? serial, string? model, string protocol)
+            string ip, bool escl, string? esclBaseUri, string? uuid, string? serial, string? model, string protocol, bool skipEscl = false)
         {
-            var meta = await new WsdDiscoveryService().GetMetadataAsync(ip);
+            var meta = await new WsdDiscoveryService().GetMetadataAsync(ip, skipEscl);
 
-            Assert.True(meta.IsAvailable && meta.EsclValidationAttempted);
+            Assert.True(meta.IsAvailable && meta.EsclValidationAttempted != skipEscl);
             Assert.Equal((escl, esclBaseUri, uuid, serial, model, protocol),
                 (meta.SupportsEscl, meta.EsclBaseUri, meta.DeviceUuid, meta.ScannerSerial, meta.Model, meta.DiscoveryProtocol));
         }

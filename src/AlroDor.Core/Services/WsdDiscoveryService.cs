@@ -41,7 +41,9 @@ namespace AlroDor.Core.Services
             System.Threading.CancellationToken cancellationToken = default,
             bool allowAddressOnlyUuidFallback = false)
         {
-            var esclResult = await GetMetadataViaEsclScannerCapabilitiesAsync(ip, cancellationToken);
+            var esclResult = skipEsclProbe
+                ? new WsdMetadata()
+                : await GetMetadataViaEsclScannerCapabilitiesAsync(ip, cancellationToken);
             if (esclResult.SupportsEscl)
             {
                 return esclResult;
@@ -159,6 +161,10 @@ namespace AlroDor.Core.Services
                             }
                         }
                     }
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
                 }
                 catch (Exception)
                 {

@@ -95,7 +95,7 @@ namespace AlroDor.Core.Services
                 // First priority: x86 directories
                 var x86Files = remainingFiles.Where(f => f.AsSpan().Contains("x86".AsSpan(), StringComparison.OrdinalIgnoreCase)).ToList();
                 // Second priority: i386 directories
-                var i386Files = remainingFiles.Where(f => f.AsSpan().Contains("i386".AsSpan(), StringComparison.OrdinalIgnoreCase)).ToList();
+                var i386Files = remainingFiles.Where(f => f.AsSpan().Contains("i386".AsSpan(), StringComparison.OrdinalIgnoreCase) && !f.AsSpan().Contains("x86".AsSpan(), StringComparison.OrdinalIgnoreCase)).ToList();
 
                 sortedFiles.AddRange(x86Files);
                 sortedFiles.AddRange(i386Files);
@@ -437,7 +437,7 @@ namespace AlroDor.Core.Services
             input = Regex.Replace(input, @"\s*\([^)]*\)\s*", " ");
 
             // Remove common name suffixes/suffixed technology indicators repeatedly
-            string[] suffixes = { " printer", " network printer", " pcl6", " pcl 5", " pcl 6", " ps", " postscript", " postscript", " pcl", " usb", " (usb)", " (network)", " wide format", " all-in-one", " kx", " kx driver", " multifunction system", " multifunction printer", " t" };
+            string[] suffixes = { " network printer", " pcl6", " pcl 5", " pcl 6", " ps", " postscript", " postscript", " pcl", " usb", " (usb)", " (network)", " wide format", " all-in-one", " kx", " kx driver", " multifunction system", " multifunction printer", " printer", " t" };
 
             bool removed;
             do

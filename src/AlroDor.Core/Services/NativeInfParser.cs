@@ -339,15 +339,19 @@ namespace AlroDor.Core.Services
             INFCONTEXT context = new INFCONTEXT();
             if (SetupFindFirstLineW(_hInf, installSection, "AddReg", ref context))
             {
-                uint fieldCount = SetupGetFieldCount(ref context);
-                for (uint i = 1; i <= fieldCount; i++)
+                do
                 {
-                    string sectionName = GetField(ref context, i);
-                    if (!string.IsNullOrEmpty(sectionName))
+                    if (!string.Equals(GetField(ref context, 0), "AddReg", StringComparison.OrdinalIgnoreCase)) continue;
+                    uint fieldCount = SetupGetFieldCount(ref context);
+                    for (uint i = 1; i <= fieldCount; i++)
                     {
-                        sections.Add(sectionName);
+                        string sectionName = GetField(ref context, i);
+                        if (!string.IsNullOrEmpty(sectionName))
+                        {
+                            sections.Add(sectionName);
+                        }
                     }
-                }
+                } while (SetupFindNextLine(ref context, ref context));
             }
             return sections;
         }
@@ -380,6 +384,14 @@ namespace AlroDor.Core.Services
                             ValueName = fieldCount >= 3 ? GetField(ref context, 3) : null,
                             Value = fieldCount >= 5 ? GetField(ref context, 5) : null
                         };
+
+                        string flags = fieldCount >= 4 ? GetField(ref context, 4) : string.Empty;
+                        if (flags.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                            ? uint.TryParse(flags.Substring(2), System.Globalization.NumberStyles.HexNumber, null, out uint flagsValue)
+                            : uint.TryParse(flags, out flagsValue))
+                        {
+                            entry.Flags = flagsValue;
+                        }
 
                         if (!string.IsNullOrEmpty(entry.ValueName))
                         {

@@ -123,7 +123,7 @@ namespace AlroDor.Core.Services
             {
                 var printerList = printers.ToList();
                 
-                foreach (var p in printerList)
+                foreach (var p in printerList.Where(printer => printer.LastSeenAt == default))
                 {
                     p.LastSeenAt = DateTime.UtcNow;
                 }
@@ -183,10 +183,9 @@ namespace AlroDor.Core.Services
                 _cachedPrinters = new List<Printer>();
                 return _cachedPrinters;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _cachedPrinters = new List<Printer>();
-                return _cachedPrinters;
+                throw new Exception($"프린터 정보 로드 실패: {ex.Message}", ex);
             }
         }
 
@@ -196,7 +195,10 @@ namespace AlroDor.Core.Services
             {
                 await SaveJsonAtomicallyAsync(SettingsStoragePath, settings);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                throw new Exception($"설정 저장 실패: {ex.Message}", ex);
+            }
         }
 
         public async Task<AppSettings> LoadSettingsAsync()

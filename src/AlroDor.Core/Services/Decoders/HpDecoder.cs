@@ -157,15 +157,13 @@ namespace AlroDor.Core.Services.Decoders
                 return modelName;
 
             // 제조사명 제거 (대소문자 구분 없음)
-            bool hadManufacturer = System.Text.RegularExpressions.Regex.IsMatch(
-                modelName,
-                @"^(Hewlett-Packard|Hewlett Packard|HP)",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            string withManufacturer = modelName;
             modelName = System.Text.RegularExpressions.Regex.Replace(
                 modelName,
                 @"^(Hewlett-Packard|Hewlett Packard|HP)\s*",
                 "",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            bool hadManufacturer = modelName.Length != withManufacturer.Length;
 
             // 여러 공백을 단일 공백으로 변경
             modelName = System.Text.RegularExpressions.Regex.Replace(modelName, @"\s+", " ");

@@ -56,6 +56,7 @@ namespace AlroDor.Core.Tests
         [InlineData("Canon", "Ready", "Ready")]
         [InlineData("Xerox", "Idle", "Idle")]
         [InlineData("Kyocera", "\u0000\u0000\u001E\u0041", "00001E41")]
+        [InlineData("Kyocera", "\u0000\u0000\u0000\u0000", "00000000")] // an all-zero value is no empty text
         [InlineData("Xerox", "\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001", "010101010101010101")]
         [InlineData("Samsung", "\u0000\u0000\u009C\u0040", "40000")]
         [InlineData("Konica Minolta", "\u0001\u0000", "256")]

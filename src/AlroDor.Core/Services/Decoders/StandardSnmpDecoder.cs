@@ -36,7 +36,8 @@ namespace AlroDor.Core.Services.Decoders
                     }
                 }
 
-                if (isBinary)
+                // 모두 0인 값(정수 0)도 빈 문자열이 아닌 바이너리로 간주
+                if (isBinary || Array.TrueForAll(data, b => b == 0x00))
                 {
                     // Hex String 반환 (예: 04 02 00 01 -> 04020001)
                     return BitConverter.ToString(data).Replace("-", "");

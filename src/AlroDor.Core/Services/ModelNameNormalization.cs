@@ -22,7 +22,8 @@ namespace AlroDor.Core.Services
                 }
 
                 var modelPart = CleanManufacturerPrefix(text);
-                modelPart = Regex.Replace(modelPart, "_[A-Z0-9]{4,6}$", "", RegexOptions.IgnoreCase);
+                // 끝의 4자리 16진수 체크섬만 제거 (모델 번호는 유지)
+                modelPart = Regex.Replace(modelPart, "_(?=[0-9]*[A-F])[0-9A-F]{4}$", "", RegexOptions.IgnoreCase);
                 modelPart = NormalizeUnderscores(modelPart);
                 modelPart = modelPart.Trim();
                 return string.IsNullOrEmpty(modelPart) ? null : modelPart;

@@ -81,6 +81,8 @@ namespace AlroDor.Core.Tests
 
             Assert.Equal(150, CounterCalculator.CalculateBlack(formula, values));
             Assert.Equal(20, CounterCalculator.CalculateColor(formula, values));
+            // the legacy shape fills only Items, the former name of BlackItems
+            Assert.Equal(150, CounterCalculator.CalculateBlack(new CounterFormula { Items = formula.BlackItems }, values));
         }
 
         [Fact]

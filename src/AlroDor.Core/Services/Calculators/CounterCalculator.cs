@@ -11,7 +11,9 @@ namespace AlroDor.Core.Services.Calculators
     {
         public static long CalculateBlack(CounterFormula formula, Dictionary<int, long> functionIdValues)
         {
-            return Sum(formula.BlackItems, functionIdValues);
+            // 옛 모양(Items만 채운 수식)은 Items가 흑백 항목
+            bool legacy = !formula.BlackItems.Any() && !formula.ColorItems.Any();
+            return Sum(legacy ? formula.Items : formula.BlackItems, functionIdValues);
         }
 
         public static long CalculateColor(CounterFormula formula, Dictionary<int, long> functionIdValues)

@@ -59,6 +59,7 @@ namespace AlroDor.Core.Tests
         [InlineData("Kyocera", "\u0000\u0000\u0000\u0000", "00000000")] // an all-zero value is no empty text
         [InlineData("Xerox", "\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001\u0001", "010101010101010101")]
         [InlineData("Samsung", "\u0000\u0000\u009C\u0040", "40000")]
+        [InlineData("Samsung", "2", "50")] // one byte is a number, as for HP
         [InlineData("Konica Minolta", "\u0001\u0000", "256")]
         [InlineData("Konica Minolta", "\u00FF\u00FF\u00FF\u00FF\u00FF\u00FF\u00FF\u00FF", "FFFFFFFFFFFFFFFF")]
         [InlineData("Ricoh", "\u0000\u0000\u0000\u0001\u0000\u0000\u0000\u0000", "4294967296")]

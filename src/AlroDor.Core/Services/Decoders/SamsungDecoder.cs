@@ -37,6 +37,10 @@ namespace AlroDor.Core.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
 
+            // 1바이트 값은 인쇄 가능한 범위여도 문자가 아닌 정수
+            if (data.Length == 1)
+                return data[0].ToString();
+
             // Samsung은 주로 문자열과 정수를 혼합 사용
             // UTF8으로 먼저 시도
             try
